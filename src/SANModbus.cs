@@ -278,8 +278,8 @@ namespace DorveLia
 			//オープンされている場合のみ実行
 			if(m_SerialPort.IsOpen)
 			{
-				//スレッド起動中ならば終了（終了しなければスレッドが永久にLoop)
-				if(ThreadCOM != null && ThreadCOM.IsAlive) ThreadCOM.Abort();
+				//スレッド起動中ならば終了を待つ（CommunicationTimeoutで終了する。イベント内からの呼出しは待たない)
+				if(ThreadCOM != null && ThreadCOM.IsAlive && ThreadCOM != Thread.CurrentThread) ThreadCOM.Join();
 				
 				//ここから COMポートのクローズ処理
 				m_SerialPort.Close();
