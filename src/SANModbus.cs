@@ -395,8 +395,12 @@ namespace DorveLia
 		public void Request(int DeviceAddress, int FunctionCode, int RegisterNo, 
 							  int RegisterQuantity, int WriteByteCount, byte[] WriteRegisterValue)
 		{
-			//実行中ならば返して
-			if(ThreadCOM != null && ThreadCOM.IsAlive) return;
+			//実行中ならばエラーを返して
+			if(ThreadCOM != null && ThreadCOM.IsAlive)
+			{
+				ErrorReceived((int)ErrCodeList.NowBusy);
+				return;
+			}
 
 			//データの引渡し
 			m_DeviceAddress=DeviceAddress;
@@ -410,8 +414,6 @@ namespace DorveLia
 
 			//Do メソッド命令の実行（データ書込）
 			ThreadCOM = new System.Threading.Thread(new System.Threading.ThreadStart(Communication));
-			// A request made while the thread is still alive is dropped with no error event.
-			// Callers can check IsBusy first.
 			ThreadCOM.Start();
 		}
 
@@ -425,8 +427,12 @@ namespace DorveLia
 		/// <param name="RegisterQuantity">デバイスの数量</param>
 		public void Request(int DeviceAddress, int FunctionCode, int RegisterNo, int RegisterQuantity)
 		{
-			//実行中ならば返して
-			if(ThreadCOM != null && ThreadCOM.IsAlive) return;
+			//実行中ならばエラーを返して
+			if(ThreadCOM != null && ThreadCOM.IsAlive)
+			{
+				ErrorReceived((int)ErrCodeList.NowBusy);
+				return;
+			}
 
 			//データの引渡し
 			m_DeviceAddress=DeviceAddress;
