@@ -157,11 +157,11 @@ namespace DorveLia
 			decimal CalcBaudrate;
 			CalcBaudrate = (decimal)(Baudrate/8);
 			// Baudrate/8 is integer division, giving bytes per second. The result is ms per byte
-			// rounded to 0.1, times 0.35 and rounded up. At 9600 baud that is 1200 B/s, 0.8 ms per
-			// byte and 0.28, ceiled to 1 ms. At 1200 baud it is 6.7 ms per byte and 2.345, so 3
+			// rounded to 0.1, times 3.5 and rounded up. At 9600 baud that is 1200 B/s, 0.8 ms per
+			// byte and 2.8, ceiled to 3 ms. At 1200 baud it is 6.7 ms per byte and 23.45, so 24
 			// ms.
 			CalcBaudrate = Math.Round(((decimal)1000/CalcBaudrate),1);
-			CalcBaudrate = Math.Ceiling(CalcBaudrate*(decimal).35);
+			CalcBaudrate = Math.Ceiling(CalcBaudrate*(decimal)3.5);
 			// Keeps the silent interval at 1 ms or more, so the sleeps in Send and Receive always
 			// wait.
 			if (CalcBaudrate <= 0) CalcBaudrate = 1;
