@@ -2,7 +2,7 @@ using Xunit;
 
 namespace DorveLia.Tests
 {
-	public class ConvertTests // job 8
+	public class ConvertTests
 	{
 		private readonly DataConvertLibrary Convert = new DataConvertLibrary();
 

@@ -13,7 +13,7 @@ namespace DorveLia.Tests
 
 		public ModbusTests(Device Device) { m_Device = Device; }
 
-		[Fact] // job 1
+		[Fact]
 		public void Connect_opens_the_port_with_its_settings_and_returns_error_codes()
 		{
 			using var Master = new Master(m_Device.Port, Open: false);
@@ -36,7 +36,7 @@ namespace DorveLia.Tests
 			Assert.False(Modbus.IsOpen);
 		}
 
-		[Fact] // job 2
+		[Fact]
 		public void Disconnect_during_a_request_waits_for_it_and_closes()
 		{
 			using var Master = new Master(m_Device);
@@ -48,7 +48,7 @@ namespace DorveLia.Tests
 			Assert.Equal(new[]{ 1022 }, Master.Errors);
 		}
 
-		[Fact] // job 3
+		[Fact]
 		public void Read_holding_registers_returns_the_device_values()
 		{
 			using var Master = new Master(m_Device).Run(m => m.Request(1, 3, 1, 3));
@@ -60,7 +60,7 @@ namespace DorveLia.Tests
 			Assert.Equal(new byte[]{ 0x01, 0x03, 0x06, 0, 100, 0, 101, 0, 102, 0xC0, 0x88 }, Master.Modbus.ReceiveMessage);
 		}
 
-		[Fact] // job 4
+		[Fact]
 		public void Read_input_registers_returns_the_device_values()
 		{
 			using var Master = new Master(m_Device).Run(m => m.Request(1, 4, 2, 2));
@@ -69,7 +69,7 @@ namespace DorveLia.Tests
 			Assert.Equal(new byte[]{ 0, 201, 0, 202 }, Data.RegisterValue);
 		}
 
-		[Fact] // job 5
+		[Fact]
 		public void Write_multiple_registers_changes_the_device()
 		{
 			byte[] Values = { 0x12, 0x34, 0x56, 0x78 };
@@ -81,7 +81,7 @@ namespace DorveLia.Tests
 			Assert.Equal(Values, Master.Data[1].RegisterValue);
 		}
 
-		[Fact] // job 6
+		[Fact]
 		public void Errors_are_reported_through_ErrorReceived()
 		{
 			using var Master = new Master(m_Device);
@@ -95,7 +95,7 @@ namespace DorveLia.Tests
 			Assert.Equal(new[]{ 1011 }, Closed.Errors);
 		}
 
-		[Fact] // job 6: 1021
+		[Fact]
 		public void Replies_that_fail_their_checks_give_BadReceiveData()
 		{
 			using var Cable = new Cable();
@@ -111,7 +111,7 @@ namespace DorveLia.Tests
 			Assert.Empty(Master.Data);
 		}
 
-		[Fact] // job 7
+		[Fact]
 		public void Request_settings_bound_the_wait_and_IsBusy_tracks_it()
 		{
 			using var Master = new Master(m_Device);
