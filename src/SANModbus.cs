@@ -155,13 +155,13 @@ namespace DorveLia
 		private int SilentInterval_Calc( int Baudrate)
 		{
 			decimal CalcBaudrate;
-			CalcBaudrate = (decimal)(Baudrate/8);
+			CalcBaudrate = Baudrate/8;
 			// Baudrate/8 is integer division, giving bytes per second. The result is ms per byte
 			// rounded to 0.1, times 3.5 and rounded up. At 9600 baud that is 1200 B/s, 0.8 ms per
 			// byte and 2.8, ceiled to 3 ms. At 1200 baud it is 6.7 ms per byte and 23.45, so 24
 			// ms.
-			CalcBaudrate = Math.Round(((decimal)1000/CalcBaudrate),1);
-			CalcBaudrate = Math.Ceiling(CalcBaudrate*(decimal)3.5);
+			CalcBaudrate = Math.Round(1000/CalcBaudrate,1);
+			CalcBaudrate = Math.Ceiling(CalcBaudrate*3.5m);
 			// Keeps the silent interval at 1 ms or more, so the sleeps in Send and Receive always
 			// wait.
 			if (CalcBaudrate <= 0) CalcBaudrate = 1;
@@ -901,7 +901,7 @@ namespace DorveLia
 			if(FunctionCode == 3)//HoldingRegsiterデータ読み込み
 			{
 				//送信したBYTE数 か調べる
-				RegisterSize=(int)ReceiveData[2];
+				RegisterSize=ReceiveData[2];
 
 				// The byte count must be exactly twice the requested quantity. For example, 10
 				// registers must report 20 bytes.
@@ -935,7 +935,7 @@ namespace DorveLia
 			if(FunctionCode == 4)//InputRegsiterデータ読み込み
 			{
 				//送信したBYTE数 か調べる
-				RegisterSize=(int)ReceiveData[2];
+				RegisterSize=ReceiveData[2];
 
 				if(RegisterSize.Equals(m_RegisterQuantity*2)==false)
 				{
@@ -1102,7 +1102,7 @@ namespace DorveLia
 				ByteWork2.CopyTo(ByteWork2=new byte[ByteWork2.Length+1],0);
 
 				// An odd length is padded with 0x14 to make whole words.
-				ByteWork2[ByteWork2.Length - 1]= (byte)0x14;
+				ByteWork2[ByteWork2.Length - 1]= 0x14;
 			}
 
 
@@ -1115,8 +1115,8 @@ namespace DorveLia
 			{
 				// Each word is written second byte first, so a register holding 'B','A' gives
 				// "AB".
-				UpperByte =(byte)ByteWork2[i + 1];
-				LowerByte =(byte)ByteWork2[i];
+				UpperByte =ByteWork2[i + 1];
+				LowerByte =ByteWork2[i];
 				SwapWord=((char)UpperByte).ToString()+((char)LowerByte).ToString();
 				ConvString+=SwapWord;
 			}
