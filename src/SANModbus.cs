@@ -605,10 +605,9 @@ namespace DorveLia
 			SendMessageWork[j]=(byte)m_FunctionCode;	j++;
 			foreach(byte work in DataFrame){SendMessageWork[j]=work;	j++;}
 
-			byte[] SwapWork=new byte[2];
 			// ByteSwap reverses the CRC pair in place, so the CRC is sent low byte first. For a
 			// CRC of 0x1234 the bytes sent are 0x34, 0x12.
-			SwapWork=DataConvert.ByteSwap(CRC_Make(SendMessageWork, SendMessageLength-2));
+			byte[] SwapWork=DataConvert.ByteSwap(CRC_Make(SendMessageWork, SendMessageLength-2));
 
 			//CRC
 			SendMessageWork[j]=SwapWork[0];	j++;
@@ -863,14 +862,12 @@ namespace DorveLia
 			byte FunctionCode = ReceiveData[1];
 
 			//Modbus異常応答のチェック
-			byte AbnormalCode;
 			// An exception reply is checked before the address check. It returns the slave's
 			// exception code (1 to 11 in ErrCodeList) as the error, while local failures use codes
 			// of 1000 and above.
 			if((FunctionCode & 0x80) == 0x80)
 			{
-				AbnormalCode=ReceiveData[2];
-				ErrWork=AbnormalCode;
+				ErrWork=ReceiveData[2];
 				return ErrWork;
 			}
 			else
@@ -1071,9 +1068,7 @@ namespace DorveLia
 								ByteData[StartPoint+3].ToString("X2")+
 								ByteData[StartPoint+0].ToString("X2")+
 								ByteData[StartPoint+1].ToString("X2");
-			int ReturnValue;
-			ReturnValue = int.Parse(StringWork,System.Globalization.NumberStyles.HexNumber);
-			return(ReturnValue);
+			return(int.Parse(StringWork,System.Globalization.NumberStyles.HexNumber));
 		}
 
 
@@ -1136,10 +1131,7 @@ namespace DorveLia
 			// example, 0x01 and 0x02 give 258.
 			string StringWork =	HiByte.ToString("X2")+LoByte.ToString("X2");
 
-			int intReturnValue;
-			intReturnValue=int.Parse(StringWork,System.Globalization.NumberStyles.HexNumber);
-
-			return intReturnValue;
+			return int.Parse(StringWork,System.Globalization.NumberStyles.HexNumber);
 		}
 
 
