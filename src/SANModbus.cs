@@ -1047,9 +1047,9 @@ namespace DorveLia
 		{
 			// The two 16-bit registers hold a float with the low word first. The bytes [A,B,C,D]
 			// become {B,A,D,C} for BitConverter, which assumes a little-endian platform.
-			byte[] ByteWork1 = new byte[4]{ByteData[StartPoint+1],ByteData[StartPoint],
+			byte[] ByteWork = new byte[4]{ByteData[StartPoint+1],ByteData[StartPoint],
 											 ByteData[StartPoint+3],ByteData[StartPoint+2]};
-			return(BitConverter.ToSingle(ByteWork1,0));
+			return(BitConverter.ToSingle(ByteWork,0));
 		}
 
 
@@ -1085,19 +1085,19 @@ namespace DorveLia
 			int ReturnWordCount = 0;
 
 			//*****取り出すべき配列長さの決定と代入
-			byte[] ByteWork2 = new byte[WordNumber];
+			byte[] ByteWork = new byte[WordNumber];
 			int i;
 			for(i = StartPoint ; i < EndPoint ; i++)
 			{
-				ByteWork2[ReturnWordCount] = ByteData[i];
+				ByteWork[ReturnWordCount] = ByteData[i];
 				ReturnWordCount ++;
 			}
-			if(ByteWork2.Length % 2 != 0)
+			if(ByteWork.Length % 2 != 0)
 			{
-				ByteWork2.CopyTo(ByteWork2=new byte[ByteWork2.Length+1],0);
+				ByteWork.CopyTo(ByteWork=new byte[ByteWork.Length+1],0);
 
 				// An odd length is padded with 0x14 to make whole words.
-				ByteWork2[ByteWork2.Length - 1]= 0x14;
+				ByteWork[ByteWork.Length - 1]= 0x14;
 			}
 
 
@@ -1106,12 +1106,12 @@ namespace DorveLia
 			byte LowerByte=0x00;
 			string SwapWord="";
 			string ConvString="";
-			for(i=0 ; i < ByteWork2.Length ; i += 2)
+			for(i=0 ; i < ByteWork.Length ; i += 2)
 			{
 				// Each word is written second byte first, so a register holding 'B','A' gives
 				// "AB".
-				UpperByte =ByteWork2[i + 1];
-				LowerByte =ByteWork2[i];
+				UpperByte =ByteWork[i + 1];
+				LowerByte =ByteWork[i];
 				SwapWord=((char)UpperByte).ToString()+((char)LowerByte).ToString();
 				ConvString+=SwapWord;
 			}
@@ -1142,13 +1142,13 @@ namespace DorveLia
 		/// <returns></returns>
 		public Byte[] WordToByte(uint WordData)
 		{
-			byte[] ByteDate;
-			ByteDate = BitConverter.GetBytes(WordData);
+			byte[] ByteData;
+			ByteData = BitConverter.GetBytes(WordData);
 
 			// Only the low 16 bits are kept, high byte first, assuming BitConverter is
 			// little-endian. For example, 0x1234 gives {0x12,0x34}.
-			byte[] ReturnByteDate ={ByteDate[1],ByteDate[0]};
-			return ReturnByteDate;
+			byte[] ReturnByteData ={ByteData[1],ByteData[0]};
+			return ReturnByteData;
 		}
 		
 		
@@ -1159,12 +1159,12 @@ namespace DorveLia
 		/// <returns></returns>
 		public byte[] FloatToByte(Single FloatData)
 		{
-			byte[] ByteDate;
-			ByteDate = BitConverter.GetBytes(FloatData);
+			byte[] ByteData;
+			ByteData = BitConverter.GetBytes(FloatData);
 
 			// The float is written low word first, the reverse of ByteToFloat.
-			byte[] ReturnByteDate ={ByteDate[1],ByteDate[0],ByteDate[3],ByteDate[2]};
-			return ReturnByteDate;
+			byte[] ReturnByteData ={ByteData[1],ByteData[0],ByteData[3],ByteData[2]};
+			return ReturnByteData;
 		}
 
 
@@ -1175,12 +1175,12 @@ namespace DorveLia
 		/// <returns></returns>
 		public byte[] DecimaToByte(int DecimalData)
 		{
-			byte[] ByteDate;
-			ByteDate = BitConverter.GetBytes(DecimalData);
+			byte[] ByteData;
+			ByteData = BitConverter.GetBytes(DecimalData);
 
 			// The integer is written low word first, with each word big-endian.
-			byte[] ReturnByteDate ={ByteDate[1],ByteDate[0],ByteDate[3],ByteDate[2]};
-			return ReturnByteDate;
+			byte[] ReturnByteData ={ByteData[1],ByteData[0],ByteData[3],ByteData[2]};
+			return ReturnByteData;
 		}
 
 
